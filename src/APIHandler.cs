@@ -28,13 +28,12 @@ namespace TorraVan
                     int numByte = socket.Receive(bytes);
                     if (numByte == 0)
                         break;
-                    string s = Encoding.UTF8.GetString(bytes, 0, numByte);
-                    if (s.EndsWith("<EOF>"))
+                    requestString += Encoding.UTF8.GetString(bytes, 0, numByte);
+                    if (requestString.EndsWith("<EOF>"))
                     {
-                        requestString += s.Replace("<EOF>", "");
+                        requestString = requestString.Replace("<EOF>", "");
                         break;
                     }
-                    requestString += s;
                 }
                 Response response = HandleRequest(requestString);
                 Console.WriteLine(response.ToString());

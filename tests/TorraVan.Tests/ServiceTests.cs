@@ -92,6 +92,14 @@ namespace TorraVan.Tests
         }
 
         [Fact]
+        public void A_request_whose_EOF_falls_across_two_reads_is_answered()
+        {
+            string reply = Send("<Action>Unknown</Action>".PadRight(1021));
+
+            Assert.Equal("Action not found", Element("message", reply));
+        }
+
+        [Fact]
         public void ImportLiveSales_saves_new_invoices_with_their_lines()
         {
             string reply = Import(Sample, Invoice("INV-1", Client.Customer, (Client.Bread, 2), (Client.Cake, 1)),
