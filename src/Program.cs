@@ -27,6 +27,7 @@ namespace TorraVan
                 APIHandler handler = new APIHandler(null);
                 var response = new Response();
                 handler.getCompanyList(response);
+                Console.WriteLine(response.toXml());
             }
             listener.startListening(port);
         }
