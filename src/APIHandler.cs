@@ -35,7 +35,16 @@ namespace TorraVan
                         break;
                     }
                 }
-                Response response = HandleRequest(requestString);
+                Response response;
+                try
+                {
+                    response = HandleRequest(requestString);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                    response = new Response { action = Utility.GetElement("Action", requestString), status = "ERROR", message = ex.Message };
+                }
                 Console.WriteLine(response.ToString());
                 byte[] msg = Encoding.UTF8.GetBytes(response.toXml());
                 socket.Send(msg);
@@ -45,6 +54,10 @@ namespace TorraVan
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
+            }
+            finally
+            {
+                socket.Close();
             }
         }
         public Response HandleRequest(string requestString)

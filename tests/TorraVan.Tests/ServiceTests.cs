@@ -57,14 +57,17 @@ namespace TorraVan.Tests
         }
 
         [Fact]
-        public void GetCompanyInfoList_without_data_folder_is_an_error()
+        public void Requests_without_data_folder_are_errors()
         {
             Environment.SetEnvironmentVariable("PEACHTREE_DATA", Path.Combine(data, "missing"));
 
             string reply = Send("<Action>GetCompanyInfoList</Action>");
+            string check = Send("<Action>CheckAppAuthorization</Action><Company>" + Sample + "</Company>");
 
             Assert.Equal("ERROR", Element("status", reply));
             Assert.Equal("Error occurred while getting companies", Element("message", reply));
+            Assert.Equal("ERROR", Element("status", check));
+            Assert.Equal("CheckAppAuthorization", Element("action", check));
         }
 
         [Fact]
