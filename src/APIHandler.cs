@@ -22,13 +22,15 @@ namespace TorraVan
             try
             {
                 Byte[] bytes = new Byte[1024];
+                Char[] chars = new Char[1024];
+                Decoder decoder = Encoding.UTF8.GetDecoder();
                 string requestString = null;
                 while (true)
                 {
                     int numByte = socket.Receive(bytes);
                     if (numByte == 0)
                         break;
-                    requestString += Encoding.UTF8.GetString(bytes, 0, numByte);
+                    requestString += new string(chars, 0, decoder.GetChars(bytes, 0, numByte, chars, 0));
                     if (requestString.EndsWith("<EOF>"))
                     {
                         requestString = requestString.Replace("<EOF>", "");

@@ -98,8 +98,10 @@ namespace TorraVan.Tests
         public void A_request_whose_EOF_falls_across_two_reads_is_answered()
         {
             string reply = Send("<Action>Unknown</Action>".PadRight(1021));
+            string action = new string('x', 1015) + "\u00e9";
 
             Assert.Equal("Action not found", Element("message", reply));
+            Assert.Equal(action, Element("action", Send("<Action>" + action + "</Action>")));
         }
 
         [Fact]
