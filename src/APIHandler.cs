@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Sockets;
+using System.Security;
 using System.Text;
 
 namespace TorraVan
@@ -306,22 +307,22 @@ namespace TorraVan
                 {
                     if (item.IsInactive) continue;
                     xml += "<Item>\n";
-                    xml += "<ItemId>" + item.ID + "</ItemId>\n";
-                    xml += "<Description>" + item.Description + "</Description>\n";
-                    xml += "<Category>" + item.Category + "</Category>\n";
-                    xml += "<Note>" + item.Note + "</Note>\n";
-                    xml += "<PartNumber>" + item.PartNumber + "</PartNumber>\n";
+                    xml += "<ItemId>" + SecurityElement.Escape(item.ID) + "</ItemId>\n";
+                    xml += "<Description>" + SecurityElement.Escape(item.Description) + "</Description>\n";
+                    xml += "<Category>" + SecurityElement.Escape(item.Category) + "</Category>\n";
+                    xml += "<Note>" + SecurityElement.Escape(item.Note) + "</Note>\n";
+                    xml += "<PartNumber>" + SecurityElement.Escape(item.PartNumber) + "</PartNumber>\n";
                     xml += "<IsTaxable>" + string.Format("{0}", item.IsTaxable) + "</IsTaxable>\n";
                     xml += "<SalesTaxType>" + string.Format("{0}", item.SalesTaxType) + "</SalesTaxType>\n";
                     foreach (PriceLevel pl in item.PriceLevels)
                     {
-                        xml += "<PriceLevelName>" + pl.Name + "</PriceLevelName>\n";
+                        xml += "<PriceLevelName>" + SecurityElement.Escape(pl.Name) + "</PriceLevelName>\n";
                         xml += "<PriceLevel>" + string.Format("{0}", pl.UnitPrice) + "</PriceLevel>\n";
                         xml += "<Level>" + string.Format("{0}", pl.Level) + "</Level>\n";
                     }
                     xml += "<QuantityAvailable>" + string.Format("{0}", item.QuantityAvailable(DateTime.Now)) + "</QuantityAvailable>\n";
                     xml += "<QuantityOnHand>" + string.Format("{0}", item.QuantityOnHand(DateTime.Now)) + "</QuantityOnHand>\n";
-                    item.CustomFieldValues.ToList().ForEach(x => xml += "<CustomField><Key>" + x.Key + "</Key>" + "<Value>" + string.Format("{0}", x.Value) + "</Value>" + "</CustomField>\n");
+                    item.CustomFieldValues.ToList().ForEach(x => xml += "<CustomField><Key>" + SecurityElement.Escape(x.Key) + "</Key>" + "<Value>" + SecurityElement.Escape(string.Format("{0}", x.Value)) + "</Value>" + "</CustomField>\n");
                     xml += "<Classification>" + string.Format("{0}", item.Classification) + "</Classification>\n";
                     xml += "</Item>\n";
                 }

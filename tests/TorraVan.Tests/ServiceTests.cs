@@ -178,10 +178,12 @@ namespace TorraVan.Tests
         [Fact]
         public void GetModifiedItems_lists_active_items_saved_since_the_date()
         {
+            string file = Path.Combine(Sample, "company.json");
+            File.WriteAllText(file, File.ReadAllText(file).Replace("Carrot cake", "Carrot & walnut <cake>"));
             string reply = Send("<Action>GetModifiedItems</Action><Company>" + Sample + "</Company><DateModifiedFrom>2026-02-01 00:00:00.000</DateModifiedFrom>");
 
             string item = Assert.Single(Utility.GetElementList("Item", Element("Items", reply)));
-            Assert.Equal("\n<ItemId>CAKE-01</ItemId>\n<Description>Carrot cake</Description>\n<Category>Cakes</Category>\n<Note></Note>\n"
+            Assert.Equal("\n<ItemId>CAKE-01</ItemId>\n<Description>Carrot &amp; walnut &lt;cake&gt;</Description>\n<Category>Cakes</Category>\n<Note></Note>\n"
                 + "<PartNumber>CC-1</PartNumber>\n<IsTaxable>True</IsTaxable>\n<SalesTaxType>2</SalesTaxType>\n"
                 + "<PriceLevelName>Retail</PriceLevelName>\n<PriceLevel>18.00</PriceLevel>\n<Level>1</Level>\n"
                 + "<QuantityAvailable>6</QuantityAvailable>\n<QuantityOnHand>8</QuantityOnHand>\n"
