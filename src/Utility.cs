@@ -112,7 +112,7 @@ namespace TorraVan
             {
                 try
                 {
-                    num = System.Double.Parse(val);
+                    num = System.Double.Parse(val, CultureInfo.InvariantCulture);
                 }
                 catch (Exception ex) { num = 0; }
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -208,7 +209,10 @@ namespace TorraVan.Tests
 
             Assert.Equal(new[] { "one", "two" }, Utility.GetElementList("Line", xml));
             Assert.Equal("one", Utility.GetElement("Line", "<Line kind=\"a\">one</Line>"));
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             Assert.Equal(2.5, Utility.GetDoubleElement("Quantity", xml));
+            CultureInfo.CurrentCulture = culture;
             Assert.Equal(0, Utility.GetDoubleElement("Count", xml));
             Assert.Equal("", Utility.GetElement("Missing", xml));
         }
