@@ -101,35 +101,42 @@ namespace TorraVan
             string companyPath = Utility.GetElement("Company", requestXml);
             // Create the session
             apiSession = new PeachtreeSession();
-            // Initialize API with our app identifier
-            apiSession.Begin(appId);
-            // Check if our app is authorized for this company file in Sage 50
-            CompanyIdentifierList companyList = apiSession.CompanyList();
-            CompanyIdentifier company = companyList.Find(comp => comp.Path == companyPath);
-            // Request access
-            AuthorizationResult authResult = apiSession.RequestAccess(company);
-            Console.WriteLine("AuthResult " + authResult.ToString());
-            if (authResult == AuthorizationResult.Granted)
+            try
             {
-                response.status = "OK";
-                response.message = "TorraVan got access to Sage 50.";
+                // Initialize API with our app identifier
+                apiSession.Begin(appId);
+                // Check if our app is authorized for this company file in Sage 50
+                CompanyIdentifierList companyList = apiSession.CompanyList();
+                CompanyIdentifier company = companyList.Find(comp => comp.Path == companyPath);
+                // Request access
+                AuthorizationResult authResult = apiSession.RequestAccess(company);
+                Console.WriteLine("AuthResult " + authResult.ToString());
+                if (authResult == AuthorizationResult.Granted)
+                {
+                    response.status = "OK";
+                    response.message = "TorraVan got access to Sage 50.";
+                }
+                else
+                {
+                    response.status = "ERROR";
+                    response.message = "TorraVan does not have access to Sage 50.";
+                    response.statusCode = "APPLICATION_ACCESS_DENIED";
+                }
             }
-            else
+            finally
             {
-                response.status = "ERROR";
-                response.message = "TorraVan does not have access to Sage 50.";
-                response.statusCode = "APPLICATION_ACCESS_DENIED";
+                apiSession.End();
             }
         }
         public void saveLiveInvoice(string requestXml, Response response)
         {
             bool saved = false;
+            Company companyContext = null;
             response.status = "OK";
             try
             {
                 string companyPath = Utility.GetElement("Company", requestXml);
                 apiSession = new PeachtreeSession();
-                Company companyContext = null;
                 apiSession.Begin(appId);
                 CompanyIdentifierList companies = apiSession.CompanyList();
                 Console.WriteLine("companyPath" + companyPath);
@@ -213,6 +220,8 @@ namespace TorraVan
                 response.message = "Error occurred while writing live invoice. \r\n" + ex.Message;
                 response.statusCode = "EXPORT_LIVE_ERROR";
             }
+            if (companyContext != null)
+                companyContext.Close();
             if (apiSession != null)
                 apiSession.End();
             if (!saved)
@@ -220,12 +229,12 @@ namespace TorraVan
         }
         public void voidLiveInvoice(string requestXml, Response response)
         {
+            Company companyContext = null;
             response.status = "OK";
             try
             {
                 string companyPath = Utility.GetElement("Company", requestXml);
                 apiSession = new PeachtreeSession();
-                Company companyContext = null;
                 apiSession.Begin(appId);
                 CompanyIdentifierList companies = apiSession.CompanyList();
                 CompanyIdentifier company = companies.Find(comp => comp.Path == companyPath);
@@ -264,6 +273,10 @@ namespace TorraVan
                 response.message = "Error occurred while voiding live invoice";
                 response.status = "ERROR";
             }
+            if (companyContext != null)
+                companyContext.Close();
+            if (apiSession != null)
+                apiSession.End();
         }
         public SalesInvoice getInvoiceByRefNum(string invoiceRefNum, Company companyContext)
         {
@@ -287,49 +300,57 @@ namespace TorraVan
             DateTime fromDate = Utility.GetTimestampElement("DateModifiedFrom", requestXml);
             apiSession = new PeachtreeSession();
             Company companyContext = null;
-            apiSession.Begin(appId);
-            CompanyIdentifierList companies = apiSession.CompanyList();
-            CompanyIdentifier company = companies.Find(comp => comp.Path == companyPath);
-            AuthorizationResult authResult = apiSession.RequestAccess(company);
-            Console.WriteLine("AuthResult " + authResult.ToString());
-            if (authResult == AuthorizationResult.Granted)
+            try
             {
-                companyContext = apiSession.Open(company);
-                InventoryItemList items = companyContext.Factories.InventoryItemFactory.List();
-                Sage.Peachtree.API.Collections.Generic.LoadModifiers loadModifiers = Sage.Peachtree.API.Collections.Generic.LoadModifiers.Create();
-                loadModifiers.Filters =
-                    FilterExpression.GreaterThanOrEqual(
-                        FilterExpression.Property("InventoryItem.LastSavedAt"),
-                        FilterExpression.Constant(fromDate)
-                    );
-                items.Load(loadModifiers);
-                foreach (InventoryItem item in items)
+                apiSession.Begin(appId);
+                CompanyIdentifierList companies = apiSession.CompanyList();
+                CompanyIdentifier company = companies.Find(comp => comp.Path == companyPath);
+                AuthorizationResult authResult = apiSession.RequestAccess(company);
+                Console.WriteLine("AuthResult " + authResult.ToString());
+                if (authResult == AuthorizationResult.Granted)
                 {
-                    if (item.IsInactive) continue;
-                    xml += "<Item>\n";
-                    xml += "<ItemId>" + SecurityElement.Escape(item.ID) + "</ItemId>\n";
-                    xml += "<Description>" + SecurityElement.Escape(item.Description) + "</Description>\n";
-                    xml += "<Category>" + SecurityElement.Escape(item.Category) + "</Category>\n";
-                    xml += "<Note>" + SecurityElement.Escape(item.Note) + "</Note>\n";
-                    xml += "<PartNumber>" + SecurityElement.Escape(item.PartNumber) + "</PartNumber>\n";
-                    xml += "<IsTaxable>" + string.Format("{0}", item.IsTaxable) + "</IsTaxable>\n";
-                    xml += "<SalesTaxType>" + string.Format("{0}", item.SalesTaxType) + "</SalesTaxType>\n";
-                    foreach (PriceLevel pl in item.PriceLevels)
+                    companyContext = apiSession.Open(company);
+                    InventoryItemList items = companyContext.Factories.InventoryItemFactory.List();
+                    Sage.Peachtree.API.Collections.Generic.LoadModifiers loadModifiers = Sage.Peachtree.API.Collections.Generic.LoadModifiers.Create();
+                    loadModifiers.Filters =
+                        FilterExpression.GreaterThanOrEqual(
+                            FilterExpression.Property("InventoryItem.LastSavedAt"),
+                            FilterExpression.Constant(fromDate)
+                        );
+                    items.Load(loadModifiers);
+                    foreach (InventoryItem item in items)
                     {
-                        xml += "<PriceLevelName>" + SecurityElement.Escape(pl.Name) + "</PriceLevelName>\n";
-                        xml += "<PriceLevel>" + string.Format("{0}", pl.UnitPrice) + "</PriceLevel>\n";
-                        xml += "<Level>" + string.Format("{0}", pl.Level) + "</Level>\n";
+                        if (item.IsInactive) continue;
+                        xml += "<Item>\n";
+                        xml += "<ItemId>" + SecurityElement.Escape(item.ID) + "</ItemId>\n";
+                        xml += "<Description>" + SecurityElement.Escape(item.Description) + "</Description>\n";
+                        xml += "<Category>" + SecurityElement.Escape(item.Category) + "</Category>\n";
+                        xml += "<Note>" + SecurityElement.Escape(item.Note) + "</Note>\n";
+                        xml += "<PartNumber>" + SecurityElement.Escape(item.PartNumber) + "</PartNumber>\n";
+                        xml += "<IsTaxable>" + string.Format("{0}", item.IsTaxable) + "</IsTaxable>\n";
+                        xml += "<SalesTaxType>" + string.Format("{0}", item.SalesTaxType) + "</SalesTaxType>\n";
+                        foreach (PriceLevel pl in item.PriceLevels)
+                        {
+                            xml += "<PriceLevelName>" + SecurityElement.Escape(pl.Name) + "</PriceLevelName>\n";
+                            xml += "<PriceLevel>" + string.Format("{0}", pl.UnitPrice) + "</PriceLevel>\n";
+                            xml += "<Level>" + string.Format("{0}", pl.Level) + "</Level>\n";
+                        }
+                        xml += "<QuantityAvailable>" + string.Format("{0}", item.QuantityAvailable(DateTime.Now)) + "</QuantityAvailable>\n";
+                        xml += "<QuantityOnHand>" + string.Format("{0}", item.QuantityOnHand(DateTime.Now)) + "</QuantityOnHand>\n";
+                        item.CustomFieldValues.ToList().ForEach(x => xml += "<CustomField><Key>" + SecurityElement.Escape(x.Key) + "</Key>" + "<Value>" + SecurityElement.Escape(string.Format("{0}", x.Value)) + "</Value>" + "</CustomField>\n");
+                        xml += "<Classification>" + string.Format("{0}", item.Classification) + "</Classification>\n";
+                        xml += "</Item>\n";
                     }
-                    xml += "<QuantityAvailable>" + string.Format("{0}", item.QuantityAvailable(DateTime.Now)) + "</QuantityAvailable>\n";
-                    xml += "<QuantityOnHand>" + string.Format("{0}", item.QuantityOnHand(DateTime.Now)) + "</QuantityOnHand>\n";
-                    item.CustomFieldValues.ToList().ForEach(x => xml += "<CustomField><Key>" + SecurityElement.Escape(x.Key) + "</Key>" + "<Value>" + SecurityElement.Escape(string.Format("{0}", x.Value)) + "</Value>" + "</CustomField>\n");
-                    xml += "<Classification>" + string.Format("{0}", item.Classification) + "</Classification>\n";
-                    xml += "</Item>\n";
                 }
             }
+            finally
+            {
+                if (companyContext != null)
+                    companyContext.Close();
+                if (apiSession != null)
+                    apiSession.End();
+            }
             xml += "</Items>";
-            if (apiSession != null)
-                apiSession.End();
             Console.WriteLine(xml);
             response.data = xml;
         }

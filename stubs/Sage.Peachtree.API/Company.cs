@@ -32,6 +32,11 @@ namespace Sage.Peachtree.API
 
         public CompanyFactories Factories { get; }
 
+        // Each call reads or writes company.json anew, so an open company holds nothing to release.
+        public void Close()
+        {
+        }
+
         internal CompanyFile Read()
         {
             lock (fileLock)
