@@ -17,7 +17,7 @@ namespace TorraVan
             {
                 try
                 {
-                    var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Any, port);
                     listener.Bind(localEndPoint);
                     listener.Listen(10);

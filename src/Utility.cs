@@ -187,7 +187,7 @@ namespace TorraVan
                     {
                         if (elementVal.Length != 0)
                         {
-                            ARecordsAll.Add(elementName, elementVal);
+                            ARecordsAll.TryAdd(elementName, elementVal);
                         }
                         else
                         {
@@ -196,7 +196,7 @@ namespace TorraVan
                             if (endPosition >= 0)
                             {
                                 string val = xml.Substring(i, endPosition - i);
-                                ARecordsAll.Add(elementName, val);
+                                ARecordsAll.TryAdd(elementName, val);
                                 i += val.Length;
                             }
                         }
