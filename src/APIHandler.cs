@@ -18,7 +18,7 @@ namespace TorraVan
         {
             this.socket = socket;
         }
-        public void Handel()
+        public void Handle()
         {
             try
             {

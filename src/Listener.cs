@@ -28,7 +28,7 @@ namespace TorraVan
                         {
                             Thread.CurrentThread.IsBackground = true;
                             APIHandler handler = new APIHandler(socket);
-                            handler.Handel();
+                            handler.Handle();
                         }).Start();
                     }
                 }
