@@ -282,7 +282,7 @@ namespace TorraVan
         {
             SalesInvoice invoice = null;
             SalesInvoiceList invoiceList = companyContext.Factories.SalesInvoiceFactory.List();
-            Sage.Peachtree.API.Collections.Generic.LoadModifiers loadModifiers = Sage.Peachtree.API.Collections.Generic.LoadModifiers.Create();
+            LoadModifiers loadModifiers = LoadModifiers.Create();
             loadModifiers.Filters =
                 FilterExpression.Equal(
                     FilterExpression.Property("SalesInvoice.ReferenceNumber"),
@@ -311,7 +311,7 @@ namespace TorraVan
                 {
                     companyContext = apiSession.Open(company);
                     InventoryItemList items = companyContext.Factories.InventoryItemFactory.List();
-                    Sage.Peachtree.API.Collections.Generic.LoadModifiers loadModifiers = Sage.Peachtree.API.Collections.Generic.LoadModifiers.Create();
+                    LoadModifiers loadModifiers = LoadModifiers.Create();
                     loadModifiers.Filters =
                         FilterExpression.GreaterThanOrEqual(
                             FilterExpression.Property("InventoryItem.LastSavedAt"),
