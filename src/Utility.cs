@@ -143,7 +143,7 @@ namespace TorraVan
         }
         public static List<string> GetElementList(string name, string xml)
         {
-            List<string> ARecordsAll = new List<string>();
+            List<string> elements = new List<string>();
 
             int aPointer = 0;
             int nPosStart = 0;
@@ -162,16 +162,16 @@ namespace TorraVan
                     int nStart = nPosAttribEnd + 1;
                     int nEnd = aPointer;
                     string aValue = xml.Substring(nStart, nEnd - nStart);
-                    ARecordsAll.Add(aValue);
+                    elements.Add(aValue);
                 }
                 else
                     break;
             }
-            return ARecordsAll;
+            return elements;
         }
         public static Dictionary<string, string> GetElements(string xml)
         {
-            Dictionary<string, string> ARecordsAll = new Dictionary<string, string>();
+            Dictionary<string, string> elements = new Dictionary<string, string>();
 
             int len = xml.Length;
             string elementVal = "";
@@ -187,7 +187,7 @@ namespace TorraVan
                     {
                         if (elementVal.Length != 0)
                         {
-                            ARecordsAll.TryAdd(elementName, elementVal);
+                            elements.TryAdd(elementName, elementVal);
                         }
                         else
                         {
@@ -196,7 +196,7 @@ namespace TorraVan
                             if (endPosition >= 0)
                             {
                                 string val = xml.Substring(i, endPosition - i);
-                                ARecordsAll.TryAdd(elementName, val);
+                                elements.TryAdd(elementName, val);
                                 i += val.Length;
                             }
                         }
@@ -234,7 +234,7 @@ namespace TorraVan
                 }
             }
 
-            return ARecordsAll;
+            return elements;
         }
         public static void WriteLog(string text)
         {
