@@ -93,9 +93,9 @@ namespace TorraVan
         }
         public static bool GetBooleanElement(string name, string xml)
         {
-            return getBooleanElement(name, xml, false);
+            return GetBooleanElement(name, xml, false);
         }
-        public static bool getBooleanElement(string name, string xml, bool defaultValue)
+        public static bool GetBooleanElement(string name, string xml, bool defaultValue)
         {
             string val = Utility.GetElement(name, xml);
             if (val.ToLower().Equals("on"))
